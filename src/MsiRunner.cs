@@ -126,7 +126,7 @@ internal sealed class MsiRunner
                 _forward = f.Count < 3 || f[2] == 0;
                 _done = _forward ? 0 : _total;
                 _actionData = false;
-                _script = f.Count >= 4 && f[3] == 1;
+                _script = f.Count >= 4 && f[3] == 0; // 0 = executing the script, 1 = generating it
                 break;
             case 1: // units per action message — they scale the next ticks
                 _actionData = f.Count >= 3 && f[2] != 0;
@@ -149,7 +149,7 @@ internal sealed class MsiRunner
     {
         if (_total <= 0) return;
         var fraction = Math.Max(0, Math.Min(1, (double)_done / _total));
-        // Outside the script phase the bar covers the first tenth; the script phase fills the rest.
+        // While the script is generated the bar covers the first tenth; executing it fills the rest.
         Progress?.Invoke(_script ? 0.10 + 0.90 * fraction : 0.10 * fraction);
     }
 

@@ -123,7 +123,7 @@ static unsigned run(const char *package, LibmsiDatabase **opened)
     long total = 0;
     for (guint i = 0; files && i < files->len; i++) total += libmsi_record_get_int(files->pdata[i], 2);
 
-    if (message(0x0A000000, "1: 0 2: %u 3: 0 4: 0", actions ? actions->len : 0) == 2) goto done;
+    if (message(0x0A000000, "1: 0 2: %u 3: 0 4: 1", actions ? actions->len : 0) == 2) goto done;
     for (guint i = 0; actions && i < actions->len; i++)
     {
         char *name = libmsi_record_get_string(actions->pdata[i], 1);
@@ -134,7 +134,7 @@ static unsigned run(const char *package, LibmsiDatabase **opened)
         g_free(name);
         if (answer == 2 || message(0x0A000000, "1: 2 2: 1") == 2) goto done;
     }
-    if (message(0x0A000000, "1: 0 2: %ld 3: 0 4: 1", total) == 2) goto done;
+    if (message(0x0A000000, "1: 0 2: %ld 3: 0 4: 0", total) == 2) goto done;
     for (guint i = 0; files && i < files->len; i++)
     {
         char *name = libmsi_record_get_string(files->pdata[i], 1);
